@@ -1,0 +1,18 @@
+using System.Windows.Controls;
+
+namespace Creative.MinecraftScan.Dialog
+{
+    /// <summary>
+    /// Interaction logic for AboutDialog.xaml
+    /// </summary>
+    public partial class AboutDialogView : UserControl
+    {
+        /// <summary>
+        /// Hosted in DialogWindow through a data template keyed on AboutDialogViewModel.
+        /// </summary>
+        public AboutDialogView()
+        {
+            InitializeComponent();
+        }
+    }
+}
