@@ -2,7 +2,6 @@ using System.Runtime.InteropServices;
 
 namespace Creative.MinecraftScan
 {
-    delegate void OnFrame(int fps);
     /// <summary>
     /// FPS Timer
     /// </summary>

@@ -11,12 +11,6 @@ using Creative.MinecraftScan.Utils;
 using SessionManager = Creative.MinecraftScan.Utils.SessionManager;
 
 namespace Creative.MinecraftScan {
-    delegate void CallbackHandler(string status);
-    public delegate void StatusUpdateHandler(string status, bool timeout);
-    delegate void ImageReadyHandler(Intel.RealSense.Image image);
-    delegate void ScannerStateChangedHandler(Creative.MinecraftScan.Model.ScannerState state);
-    delegate void ModelReadyHandler(string filepath);
-
     class Scanner {
         private static readonly ILog Logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
 
