@@ -187,7 +187,10 @@ namespace Intel.RealSense
 
     public class Capture : IDisposable
     {
-        public event OnDeviceListChangedDelegate DeviceListChanged;
+        /// <summary>
+        /// The stand-in's one device never changes, so the event is never raised.
+        /// </summary>
+        public event OnDeviceListChangedDelegate DeviceListChanged { add { } remove { } }
 
         internal static DeviceInfo SR300()
         {
@@ -216,7 +219,6 @@ namespace Intel.RealSense
 
         public void Dispose()
         {
-            DeviceListChanged = null;
         }
     }
 
