@@ -6,6 +6,8 @@ using System.Windows;
 using GalaSoft.MvvmLight.Threading;
 using log4net;
 
+[assembly: log4net.Config.XmlConfigurator(Watch = true)]
+
 namespace Creative.MinecraftScan
 {
     public partial class App
