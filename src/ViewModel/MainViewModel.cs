@@ -596,8 +596,7 @@ namespace Creative.MinecraftScan.ViewModel
         private async Task<bool> SaveWhileClosing()
         {
             // Choosing Cancel keeps the app open. Choosing No closes without saving. Choosing Yes
-            // starts SaveProject, which is async void and is not awaited, so closing continues
-            // while the save is still running.
+            // saves the project, and closing continues only once the save has been written.
             if (VoxelPreviewViewModel.IsDirty || UnsavedState)
             {
                 Logger.Debug("Unsaved work, show save reminder");
@@ -609,7 +608,7 @@ namespace Creative.MinecraftScan.ViewModel
                 }
                 if (result == DialogResult.Yes)
                 {
-                    SaveProject();
+                    await SaveProjectAsync();
                 }
             }
 
@@ -703,14 +702,14 @@ namespace Creative.MinecraftScan.ViewModel
                 Settings.Default.LastProjectLocation = vm.ProjectLocation;
                 Settings.Default.Save();
 
-                await SaveProjectAsync();
-                UIState = UIState.Viewing;
-
-                // The save is written first under the new name. After that, CurrentProject is
-                // replaced with a clone, so later edits no longer change the object saved under
-                // the old name.
+                // CurrentProject is replaced with a clone carrying the new name before the save,
+                // so the new file names the new project and the object saved under the old name
+                // stays untouched.
                 CurrentProject = (Project)CurrentProject.Clone();
                 CurrentProject.Name = CurrentProjectName;
+
+                await SaveProjectAsync();
+                UIState = UIState.Viewing;
             }
         }
 
