@@ -45,7 +45,8 @@ namespace BlockCreator.Tests
                 var xs = voxels.Select(v => v.x).Distinct().ToList();
                 Assert.Equal(gridSize, xs.Max() - xs.Min());
                 Assert.Equal(gridSize + 1, xs.Count);
-                Assert.True(voxels.Max(v => v.y) - voxels.Min(v => v.y) < gridSize / 2 + 1);
+                // Scaled evenly: the y side, half as long, spans half as many cells.
+                Assert.Equal(gridSize / 2, voxels.Max(v => v.y) - voxels.Min(v => v.y));
             }
         }
 
