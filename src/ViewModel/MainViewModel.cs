@@ -563,6 +563,8 @@ namespace Creative.MinecraftScan.ViewModel
             if (!isSave)
             {
                 e.Cancel = true;
+                // Let the Closing handler return first: WPF refuses a Close while the window is closing.
+                await Task.Yield();
                 await DoClose();
             }
         }
