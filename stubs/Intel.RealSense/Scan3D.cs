@@ -1,6 +1,8 @@
 // Stand-in for the Intel RealSense SDK's 3D scan module (Intel.RealSense.Scan), which no registry
 // serves. The stand-in camera "sees" the Wavefront OBJ mesh named by the environment variable
-// REALSENSE_SCENE: Reconstruct writes that mesh. Preview frames are plain generated pictures.
+// REALSENSE_SCENE: Reconstruct writes that mesh, and with the TEXTURE option also the material file
+// the mesh names and that file's map_Kd image, named after the written mesh. Preview frames are
+// plain generated pictures.
 using System;
 using System.IO;
 
@@ -137,7 +139,7 @@ namespace Intel.RealSense.Scan
         }
 
         /// <summary>
-        /// Writes the scene's mesh to filename.
+        /// Writes the scene's mesh to filename; with TEXTURE, also its material file and texture.
         /// </summary>
         public Status Reconstruct(FileFormat format, string filename)
         {
@@ -145,13 +147,52 @@ namespace Intel.RealSense.Scan
             if (string.IsNullOrEmpty(scene) || !File.Exists(scene)) return Status.STATUS_DATA_UNAVAILABLE;
             try
             {
-                File.Copy(scene, filename, true);
+                if ((configuration.options & ReconstructionOption.TEXTURE) == 0 || !WriteTextured(scene, filename))
+                    File.Copy(scene, filename, true);
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException || e is ArgumentException || e is NotSupportedException)
             {
                 return Status.STATUS_FILE_WRITE_FAILED;
             }
             return Status.STATUS_NO_ERROR;
+        }
+
+        /// <summary>
+        /// When the scene names a material file, writes the scene, that file and its map_Kd image
+        /// beside filename as name.obj, name.mtl and name plus the image's extension, with the
+        /// mtllib and map_Kd lines naming the new files. False when the scene names no material file.
+        /// </summary>
+        private static bool WriteTextured(string scene, string filename)
+        {
+            var lines = File.ReadAllLines(scene);
+            int mtllib = Array.FindIndex(lines, line => Keyword(line) == "mtllib");
+            if (mtllib < 0) return false;
+            var dir = Path.GetDirectoryName(Path.GetFullPath(filename));
+            var name = Path.GetFileNameWithoutExtension(filename);
+            var mtlFile = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(scene)), Argument(lines[mtllib]));
+            var material = File.ReadAllLines(mtlFile);
+            for (int i = 0; i < material.Length; i++)
+            {
+                if (Keyword(material[i]) != "map_Kd") continue;
+                var image = Path.Combine(Path.GetDirectoryName(mtlFile), Argument(material[i]));
+                var copy = name + Path.GetExtension(image);
+                File.Copy(image, Path.Combine(dir, copy), true);
+                material[i] = "map_Kd " + copy;
+            }
+            File.WriteAllLines(Path.Combine(dir, name + ".mtl"), material);
+            lines[mtllib] = "mtllib " + name + ".mtl";
+            File.WriteAllLines(filename, lines);
+            return true;
+        }
+
+        private static string Keyword(string line)
+        {
+            return line.Trim().Split(' ', '\t')[0];
+        }
+
+        private static string Argument(string line)
+        {
+            return line.Trim().Substring(Keyword(line).Length).Trim();
         }
 
         public void Dispose()
