@@ -167,9 +167,9 @@ namespace Creative.MinecraftScan
                 {
                     var neg = System.Windows.Input.Keyboard.IsKeyDown(System.Windows.Input.Key.LeftShift);
                     // A positive zoom delta moves the camera out, so holding left Shift zooms out
-                    // and a plain click zooms in. Both viewports zoom view0; its camera's two-way
-                    // Position binding carries the zoom through CameraPosition to view1.
-                    view0.CameraController.Zoom(neg ? 0.1 : -0.1);
+                    // and a plain click zooms in. The voxel viewer zooms its own camera; the two-way
+                    // Position binding carries the zoom through CameraPosition to view0.
+                    view1.CameraController.Zoom(neg ? 0.1 : -0.1);
                 }
                 else if (vm.ManipulationState == ManipulationState.Select)
                 {

@@ -93,12 +93,16 @@ namespace Creative.MinecraftScan {
 
                 //Create Scan3D Module
                 Scan3D scan = Scan3D.Activate(pp);
+                bool change_orientation = false;
+                bool g_autoexp_bkup = true;
+                bool g_autowb_bkup = true;
 
                 try {
                     if (scan == null) {
                         Logger.Info("Scan module not created, dispose SenseManager");
                         pp.Close();
                         pp.Dispose();
+                        pp = null;
                         this.OnStatusUpdateHandler?.Invoke("Loading 3D scan module failed.", false);
                         Logger.Error("Loading 3D scan module failed.");
                         return;
@@ -115,10 +119,6 @@ namespace Creative.MinecraftScan {
                     cancellationToken.ThrowIfCancellationRequested();
                     //Check for Initialize Error
                     if (status >= Status.STATUS_NO_ERROR && device != null) {
-                        bool change_orientation = false;
-                        bool g_autoexp_bkup = true;
-                        bool g_autowb_bkup = true;
-
                         //Set configuration
                         if (scanType == "Object") {
                             scanConfig.mode = ScanningMode.OBJECT_ON_PLANAR_SURFACE_DETECTION;
@@ -273,20 +273,10 @@ namespace Creative.MinecraftScan {
 
                             Logger.Debug("Release Scan3D");
                             // The scan is disposed here and again in the finally block below. The
-                            // finally block also handles the early returns and the exceptions.
+                            // finally block also handles the early returns and the exceptions, and
+                            // releases the device.
                             scan.Dispose();
                         }
-
-                        // The saved values are restored before the device is disposed, because the
-                        // device can't be used after Dispose.
-                        if (change_orientation) {
-                            device.ColorAutoExposure = g_autoexp_bkup;
-                            device.ColorAutoWhiteBalance = g_autowb_bkup;
-                        }
-
-                        Logger.Debug("Release device");
-                        device.Dispose();
-                        device = null;
                     } else {
                         //Device error
                         try {
@@ -312,13 +302,26 @@ namespace Creative.MinecraftScan {
                         scan.Dispose();
                         scan = null;
                     }
+
+                    // The saved values are restored before the device is disposed, because the
+                    // device can't be used after Dispose.
+                    if (change_orientation) {
+                        device.ColorAutoExposure = g_autoexp_bkup;
+                        device.ColorAutoWhiteBalance = g_autowb_bkup;
+                    }
+
+                    if (device != null) {
+                        Logger.Debug("Release device");
+                        device.Dispose();
+                        device = null;
+                    }
                 }
             } finally {
-                // Timeouts without a cancel error skip Close and Dispose on the SenseManager and
-                // clean up the whole session instead. Zero timeouts, or an aborted acquire, take
-                // the normal release path. This handler is invoked without a null check, so it
-                // needs a subscriber on that path.
-                if (this.timeouts == 0 || this.cancelError) {
+                // Reaching the timeout limit without a cancel error skips Close and Dispose on the
+                // SenseManager and cleans up the whole session instead. Fewer timeouts, or an
+                // aborted acquire, take the normal release path. This handler is invoked without a
+                // null check, so it needs a subscriber on that path.
+                if (this.timeouts < 5 || this.cancelError) {
                     Logger.Debug("Release SenseManager");
                     pp?.Close();
                     pp?.Dispose();

@@ -17,9 +17,9 @@ namespace Creative.MinecraftScan.Converters
                 string sizeString;
                 if ((sizeString = value as string) != null)
                 {
-                    // Parses with the current culture; text that is not a number after removing
+                    // Parses with the binding's culture; text that is not a number after removing
                     // "pt" throws a FormatException.
-                    return 1.1 * double.Parse(sizeString.Replace("pt", ""));
+                    return 1.1 * double.Parse(sizeString.Replace("pt", ""), culture);
                 }
             }
 

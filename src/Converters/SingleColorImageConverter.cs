@@ -19,13 +19,14 @@ namespace Creative.MinecraftScan.Converters
           return null;
         }
 
-        Brush color;
+        // Without a parameter the color stays null and the image keeps its own colours.
+        Brush color = null;
 
         if(parameter is Brush manuallyFilledColor)
         {
           color = manuallyFilledColor;
         }
-        else
+        else if(parameter != null)
         {
           color = (Brush)System.Windows.Application.Current.TryFindResource(parameter);
         }

@@ -111,7 +111,7 @@ namespace Creative.MinecraftScan.Dialog
 
         void SelectFolderClicked()
         {
-            var folderDialog = new CommonOpenFileDialog
+            using var folderDialog = new CommonOpenFileDialog
             {
                 IsFolderPicker = true,
             };

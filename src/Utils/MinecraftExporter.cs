@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Reflection;
+using static System.FormattableString;
 
 namespace Creative.MinecraftScan.Utils
 {
@@ -102,11 +103,11 @@ namespace Creative.MinecraftScan.Utils
             OnExportStatusChanged?.Invoke(true, 0);
             GenerateModelFile(Path.Combine(tmpFolderName, Constants.MCAssetModelsBlockFolder, modelname + ".json"), voxels, voxelResolution);
          }
-         catch (IOException ioException)
+         catch (Exception exception)
          {
-            Logger.Error($"Error when creating pack folder structure file: {ioException}");
+            Logger.Error($"Error when creating pack folder structure file: {exception}");
             var result = DialogService.OpenDialog(
-                new SimpleMessageDialogViewModel($"Error while exporting. \n{ioException.Message}", System.Windows.MessageBoxButton.OK, "Export Error"), true);
+                new SimpleMessageDialogViewModel($"Error while exporting. \n{exception.Message}", System.Windows.MessageBoxButton.OK, "Export Error"), true);
             Directory.Delete(tmpFolderName, true);
             return false;
          }
@@ -128,11 +129,11 @@ namespace Creative.MinecraftScan.Utils
                ZipFile.CreateFromDirectory(tmpFolderName, path);
                done = true;
             }
-            catch (IOException ioException)
+            catch (Exception exception)
             {
-               Logger.Error($"Error when creating export zip file: {ioException}");
+               Logger.Error($"Error when creating export zip file: {exception}");
                var dialogResult = DialogService.OpenDialog(
-                   new SimpleMessageDialogViewModel($"Export failed, please choose another file name or close Minecraft and try again.\n{ioException.Message}",
+                   new SimpleMessageDialogViewModel($"Export failed, please choose another file name or close Minecraft and try again.\n{exception.Message}",
                        System.Windows.MessageBoxButton.OKCancel, "Export Failed"), true);
                if (dialogResult == DialogResult.Cancel)
                {
@@ -181,19 +182,19 @@ namespace Creative.MinecraftScan.Utils
 
                file.Write(" {" +
                       "   \"from\": [");
-               file.Write($"{x}, {y}, {z}");
+               file.Write(Invariant($"{x}, {y}, {z}"));
                file.Write("], \"to\": [");
-               file.Write($"{x + 1 * scale}, {y + 1 * scale}, {z + 1 * scale}");
+               file.Write(Invariant($"{x + 1 * scale}, {y + 1 * scale}, {z + 1 * scale}"));
                var coords = getIndexForColor(v.Colour.R, v.Colour.G, v.Colour.B);
                file.Write($" ]," +
                           "\t\n" +
                           "\t\t\t\t\"faces\": {\n" +
-                              $"\t\t\t\t\t\"down\":  {{ \"uv\": [ {coords.u}, {coords.v},{coords.u}, {coords.v} ], \"texture\": \"#tex\" }}," +
-                              $"\t\t\t\t\t\"up\":    {{ \"uv\": [ {coords.u}, {coords.v},{coords.u}, {coords.v} ], \"texture\": \"#tex\" }}," +
-                              $"\t\t\t\t\t\"north\": {{ \"uv\": [ {coords.u}, {coords.v},{coords.u}, {coords.v} ], \"texture\": \"#tex\" }}," +
-                              $"\t\t\t\t\t\"south\": {{ \"uv\": [ {coords.u}, {coords.v},{coords.u}, {coords.v} ], \"texture\": \"#tex\" }}," +
-                              $"\t\t\t\t\t\"west\":  {{ \"uv\": [ {coords.u}, {coords.v},{coords.u}, {coords.v} ], \"texture\": \"#tex\" }}," +
-                              $"\t\t\t\t\t\"east\":  {{ \"uv\": [ {coords.u}, {coords.v},{coords.u}, {coords.v} ], \"texture\": \"#tex\" }}\n" +
+                              Invariant($"\t\t\t\t\t\"down\":  {{ \"uv\": [ {coords.u}, {coords.v},{coords.u}, {coords.v} ], \"texture\": \"#tex\" }},") +
+                              Invariant($"\t\t\t\t\t\"up\":    {{ \"uv\": [ {coords.u}, {coords.v},{coords.u}, {coords.v} ], \"texture\": \"#tex\" }},") +
+                              Invariant($"\t\t\t\t\t\"north\": {{ \"uv\": [ {coords.u}, {coords.v},{coords.u}, {coords.v} ], \"texture\": \"#tex\" }},") +
+                              Invariant($"\t\t\t\t\t\"south\": {{ \"uv\": [ {coords.u}, {coords.v},{coords.u}, {coords.v} ], \"texture\": \"#tex\" }},") +
+                              Invariant($"\t\t\t\t\t\"west\":  {{ \"uv\": [ {coords.u}, {coords.v},{coords.u}, {coords.v} ], \"texture\": \"#tex\" }},") +
+                              Invariant($"\t\t\t\t\t\"east\":  {{ \"uv\": [ {coords.u}, {coords.v},{coords.u}, {coords.v} ], \"texture\": \"#tex\" }}\n") +
                       "\t\t\t" +
                   "}\t\t" +
               "}");

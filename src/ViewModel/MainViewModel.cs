@@ -801,19 +801,32 @@ namespace Creative.MinecraftScan.ViewModel
             Logger.Debug("Try Load Project File");
             UIState = UIState.Loading;
             ShowStatusProgress("Loading...");
-            Project project = await Task.Run(() =>
+            Project project;
+            try
             {
-                var info = new FileInfo(selectedFile);
-                var json = File.ReadAllText(selectedFile);
-                var loadedProject = JsonConvert.DeserializeObject<Project>(json);
-                // These writes to project state run on the worker thread. The mesh is then loaded
-                // from CurrentProjectFolder, which is set here.
-                CurrentProjectName = loadedProject.Name;
-                CurrentProjectFolder = info.Directory.FullName;
-                Settings.Default.LastProjectLocation = new DirectoryInfo(CurrentProjectFolder).Parent?.FullName ?? CurrentProjectFolder;
-                Settings.Default.Save();
-                return loadedProject;
-            });
+                project = await Task.Run(() =>
+                {
+                    var info = new FileInfo(selectedFile);
+                    var json = File.ReadAllText(selectedFile);
+                    var loadedProject = JsonConvert.DeserializeObject<Project>(json);
+                    // These writes to project state run on the worker thread. The mesh is then loaded
+                    // from CurrentProjectFolder, which is set here.
+                    CurrentProjectName = loadedProject.Name;
+                    CurrentProjectFolder = info.Directory.FullName;
+                    Settings.Default.LastProjectLocation = new DirectoryInfo(CurrentProjectFolder).Parent?.FullName ?? CurrentProjectFolder;
+                    Settings.Default.Save();
+                    return loadedProject;
+                });
+            }
+            catch (Exception e)
+            {
+                // An unreadable or corrupt file is reported and loading stops.
+                Logger.Error(string.Format("Error while loading project {0}: {1}", selectedFile, e));
+                DialogService.OpenDialog(new SimpleMessageDialogViewModel($"Error while loading the project.\n{e.Message}", MessageBoxButton.OK, "Load Error"), true);
+                ShowStatusProgress(string.Empty);
+                UIState = UIState.Viewing;
+                return;
+            }
 
             Logger.Debug(string.Format("Project loaded: {0}", project.Name));
 
@@ -935,8 +948,15 @@ namespace Creative.MinecraftScan.ViewModel
             ShowStatusProgress("Converting...");
             Task.Run(() =>
             {
-                VoxelizeMesh(lastScannedFile, blocksize, "carpet_red.json", transform);
-                UnsavedState = true;
+                try
+                {
+                    VoxelizeMesh(lastScannedFile, blocksize, "carpet_red.json", transform);
+                    UnsavedState = true;
+                }
+                catch (Exception e)
+                {
+                    Logger.Error(string.Format("Error while voxelizing: {0}", e));
+                }
                 UIState = UIState.Viewing;
                 ShowStatusProgress(string.Empty);
             });
@@ -1008,6 +1028,7 @@ namespace Creative.MinecraftScan.ViewModel
             redoStack.Clear();
             command.Do();
             UndoCommand.RaiseCanExecuteChanged();
+            RedoCommand.RaiseCanExecuteChanged();
         }
 
         public void ExecuteUndo()
@@ -1122,6 +1143,10 @@ namespace Creative.MinecraftScan.ViewModel
                     success = true;
                     CaptureModules.Add(capture);
                     capture.DeviceListChanged += new OnDeviceListChangedDelegate(DeviceListChanged);
+                }
+                else
+                {
+                    capture.Dispose();
                 }
             }
 
@@ -1239,11 +1264,11 @@ namespace Creative.MinecraftScan.ViewModel
             Logger.Debug("SenseManager loaded");
 
             Scan3D etl = Scan3D.Activate(sm);
-            if (etl == null) return;
+            if (etl == null) { sm.Dispose(); return; }
             Logger.Debug("Scan3D loaded");
 
             VideoModule module = etl.QueryInstance<VideoModule>();
-            if (module == null) return;
+            if (module == null) { sm.Dispose(); return; }
             Logger.Debug("VideoModule loaded");
 
             ImplDesc desc1 = new ImplDesc
@@ -1258,8 +1283,8 @@ namespace Creative.MinecraftScan.ViewModel
 
             Status sts = SessionManager.Instance.Session.CreateImpl<Capture>(idesc1, out Capture capture);
             Logger.Debug(string.Format("CreateImpl returned {0}", sts));
-            if (sts.IsError()) return;
-            if (capture == null) return;
+            if (sts.IsError()) { module.Dispose(); sm.Dispose(); return; }
+            if (capture == null) { module.Dispose(); sm.Dispose(); return; }
 
             Device device = capture.CreateDevice(device_info.didx);
             DataDesc dataDesc = default(DataDesc);
@@ -1367,11 +1392,11 @@ namespace Creative.MinecraftScan.ViewModel
             Logger.Debug("SenseManager loaded");
 
             Scan3D etl = Scan3D.Activate(sm);
-            if (etl == null) return;
+            if (etl == null) { sm.Dispose(); return; }
             Logger.Debug("Scan3D loaded");
 
             VideoModule module = etl.QueryInstance<VideoModule>();
-            if (module == null) return;
+            if (module == null) { sm.Dispose(); return; }
             Logger.Debug("VideoModule loaded");
 
             ImplDesc desc1 = new ImplDesc
@@ -1386,8 +1411,8 @@ namespace Creative.MinecraftScan.ViewModel
 
             Status sts = SessionManager.Instance.Session.CreateImpl<Capture>(idesc1, out Capture capture);
             Logger.Debug(string.Format("CreateImpl returned {0}", sts));
-            if (sts.IsError()) return;
-            if (capture == null) return;
+            if (sts.IsError()) { module.Dispose(); sm.Dispose(); return; }
+            if (capture == null) { module.Dispose(); sm.Dispose(); return; }
 
             Device device = capture.CreateDevice(device_info.didx);
             DataDesc dataDesc = default(DataDesc);
@@ -1411,7 +1436,7 @@ namespace Creative.MinecraftScan.ViewModel
                             if (pinfo.imageInfo.height == dataDesc.streams.depth.sizeMax.height
                                 && pinfo.imageInfo.width == dataDesc.streams.depth.sizeMax.width
                                 && pinfo.frameRate.max == dataDesc.streams.depth.frameRate.max
-                                && color_profile.frameRate.max == dataDesc.streams.depth.frameRate.max
+                                && color_profile?.frameRate.max == dataDesc.streams.depth.frameRate.max
                                 )
                             {
                                 match = true;
@@ -1674,26 +1699,26 @@ namespace Creative.MinecraftScan.ViewModel
 
                 Logger.Debug("Start stream color depth");
                 // This call blocks for the whole stream and returns once it stops or the token is
-                // cancelled. The toggles reset below only after it returns.
+                // cancelled. The toggles reset below once it returns or throws.
                 Scanner.StreamColorDepth(mode, GetSelectedDevice(), SelectedColorConfiguration, SelectedDepthConfiguration, SolidChecked, TextureChecked, MirrorChecked, MaxTrianglesChecked, MaxVerticesChecked, MaxTriangles, MaxVertices, cancellationToken);
-
-                await mainThreadDispatcher.InvokeAsync(() =>
-                {
-                    EnableControls(true);
-                    SetButtonState(ScannerState.StreamingStopped);
-                    startStop = true;
-                    scanReconstruct = true;
-
-                    // If the camera dropped out during the stream, Viewing is stored as the state
-                    // to return to instead of being applied.
-                    if (UIState == UIState.NoCamera) beforeErrorState = UIState.Viewing;
-                    else UIState = UIState.Viewing;
-                });
             }
             catch (Exception e)
             {
                 Logger.Debug(string.Format("Error while streaming: {0}", e));
             }
+
+            await mainThreadDispatcher.InvokeAsync(() =>
+            {
+                EnableControls(true);
+                SetButtonState(ScannerState.StreamingStopped);
+                startStop = true;
+                scanReconstruct = true;
+
+                // If the camera dropped out during the stream, Viewing is stored as the state
+                // to return to instead of being applied.
+                if (UIState == UIState.NoCamera) beforeErrorState = UIState.Viewing;
+                else UIState = UIState.Viewing;
+            });
         }
 
         private void OnStatusUpdate(string status, bool showInDialog = false)
@@ -1739,12 +1764,10 @@ namespace Creative.MinecraftScan.ViewModel
             if (image == null) return;
             lock (this)
             {
-                Bitmap bitmap = ColorBitmap;
-                if (bitmap != null) bitmap.Dispose();
-
-                // Each frame gets a new bitmap and the previous one is disposed. The lock keeps
-                // frames that arrive at the same time from sharing a bitmap.
-                bitmap = new Bitmap(image.Info.width, image.Info.height, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
+                // Each frame gets a new bitmap. The one it replaces is disposed on the UI thread
+                // when the new one is shown, so each is disposed once. The lock keeps frames that
+                // arrive at the same time from sharing a bitmap.
+                Bitmap bitmap = new Bitmap(image.Info.width, image.Info.height, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
 
                 BitmapData bitmapData = bitmap.LockBits(new System.Drawing.Rectangle(0, 0, image.Info.width, image.Info.height), ImageLockMode.WriteOnly, System.Drawing.Imaging.PixelFormat.Format32bppRgb);
 
@@ -1773,6 +1796,7 @@ namespace Creative.MinecraftScan.ViewModel
 
                 mainThreadDispatcher.InvokeAsync(() =>
                 {
+                    ColorBitmap?.Dispose();
                     ColorBitmap = bitmap;
                     RaisePropertyChanged(() => ColorBitmap);
                 });

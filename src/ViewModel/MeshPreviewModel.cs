@@ -520,8 +520,9 @@ namespace Creative.MinecraftScan.ViewModel
             string meshFilePattern = filenameWOutFiletype.Substring(filenameWOutFiletype.LastIndexOf(Path.DirectorySeparatorChar) + 1);
 
             DirectoryInfo dinfo = new DirectoryInfo(dir);
-            // Search in directory for files related to this model
-            FileInfo[] files = dinfo.GetFiles("*" + meshFilePattern + "*.*");
+            // Search in directory for files related to this model: those whose names start with
+            // its base name
+            FileInfo[] files = dinfo.GetFiles(meshFilePattern + "*.*");
 
             return files;
         }
@@ -539,8 +540,9 @@ namespace Creative.MinecraftScan.ViewModel
             string meshFilePattern = filenameWOutFiletype.Substring(filenameWOutFiletype.LastIndexOf(Path.DirectorySeparatorChar) + 1);
 
             DirectoryInfo dinfo = new DirectoryInfo(dir);
-            // Search in directory for files related to this model
-            FileInfo[] files = dinfo.GetFiles("*" + meshFilePattern + "*.*");
+            // Search in directory for files related to this model: those whose names start with
+            // its base name
+            FileInfo[] files = dinfo.GetFiles(meshFilePattern + "*.*");
 
             return files;
         }

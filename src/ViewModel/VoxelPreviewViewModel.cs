@@ -136,9 +136,8 @@ namespace Creative.MinecraftScan.ViewModel
 
         public Voxel AddVoxel(Point3D p)
         {
-            // Voxels added by hand always use Standard resolution, whatever the current
-            // VoxelResolution is.
-            var v = new Voxel(p, CurrentColor, VoxelResolution.Standard);
+            // Voxels added by hand use the current VoxelResolution, like the voxels around them.
+            var v = new Voxel(p, CurrentColor, VoxelResolution);
             return AddVoxel(v);
         }
 

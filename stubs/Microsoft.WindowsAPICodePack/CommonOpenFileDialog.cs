@@ -11,7 +11,7 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
         Cancel = 2,
     }
 
-    public class CommonOpenFileDialog
+    public class CommonOpenFileDialog : System.IDisposable
     {
         public bool IsFolderPicker { get; set; }
 
@@ -26,6 +26,13 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
                 FileName = dialog.SelectedPath;
                 return CommonFileDialogResult.Ok;
             }
+        }
+
+        /// <summary>
+        /// The folder browser is released as soon as it closes, so nothing is left to free.
+        /// </summary>
+        public void Dispose()
+        {
         }
     }
 }
