@@ -728,47 +728,57 @@ namespace Creative.MinecraftScan.ViewModel
                 UIState = UIState.Saving;
                 ShowStatusProgress("Saving...");
 
-                await Task.Run(async () =>
+                try
                 {
-                    if (!Directory.Exists(CurrentProjectFolder))
+                    await Task.Run(async () =>
                     {
-                        Directory.CreateDirectory(CurrentProjectFolder);
-                    }
-                    // The mesh files are copied only when they are somewhere other than the
-                    // project folder, for example still in the temp folder after a scan. Old mesh
-                    // files in the target folder are removed first.
-                    var fileInfo = new FileInfo(MeshPreviewModel.GetMeshFileName());
-                    if(!fileInfo.DirectoryName.Equals(CurrentProjectFolder)) {
-                        MeshPreviewModel.CleanUpMeshFiles(CurrentProjectFolder);
-                        MeshPreviewModel.CopyTempFilesToDirectory(CurrentProjectFolder);
-                    }
+                        if (!Directory.Exists(CurrentProjectFolder))
+                        {
+                            Directory.CreateDirectory(CurrentProjectFolder);
+                        }
+                        // The mesh files are copied only when they are somewhere other than the
+                        // project folder, for example still in the temp folder after a scan. Old mesh
+                        // files in the target folder are removed first.
+                        var fileInfo = new FileInfo(MeshPreviewModel.GetMeshFileName());
+                        if(!fileInfo.DirectoryName.Equals(CurrentProjectFolder)) {
+                            MeshPreviewModel.CleanUpMeshFiles(CurrentProjectFolder);
+                            MeshPreviewModel.CopyTempFilesToDirectory(CurrentProjectFolder);
+                        }
 
-                    UnsavedState = false;
+                        UnsavedState = false;
 
-                    // The Project is filled in on the UI thread because it reads the preview
-                    // models and the menu check states. The JSON serialisation and the file write
-                    // then run on the worker thread.
-                    var project = await mainThreadDispatcher.InvokeAsync(() =>
-                    {
-                        CurrentProject.Rotation = MeshPreviewModel.GetEulerAngles();
-                        CurrentProject.Scale = MeshPreviewModel.GetScale();
-                        CurrentProject.Translate = MeshPreviewModel.GetTranslation();
-                        CurrentProject.Voxels = VoxelPreviewViewModel.Voxels;
-                        // If no block size is checked, Standard is used.
-                        CurrentProject.VoxelSize = BlockSizes.FirstOrDefault(e => e.IsChecked)?.Payload is VoxelResolution size ? size : VoxelResolution.Standard;
-                        // FirstOrDefault(...).Payload throws if no mode is checked. The ??
-                        // fallback covers only a payload that is not a string.
-                        CurrentProject.ScanMode = (Modes.FirstOrDefault(e => e.IsChecked).Payload as string) ?? (string)Modes.First().Payload;
-                        CurrentProject.CloseGaps = SolidChecked;
-                        return CurrentProject;
+                        // The Project is filled in on the UI thread because it reads the preview
+                        // models and the menu check states. The JSON serialisation and the file write
+                        // then run on the worker thread.
+                        var project = await mainThreadDispatcher.InvokeAsync(() =>
+                        {
+                            CurrentProject.Rotation = MeshPreviewModel.GetEulerAngles();
+                            CurrentProject.Scale = MeshPreviewModel.GetScale();
+                            CurrentProject.Translate = MeshPreviewModel.GetTranslation();
+                            CurrentProject.Voxels = VoxelPreviewViewModel.Voxels;
+                            // If no block size is checked, Standard is used.
+                            CurrentProject.VoxelSize = BlockSizes.FirstOrDefault(e => e.IsChecked)?.Payload is VoxelResolution size ? size : VoxelResolution.Standard;
+                            // FirstOrDefault(...).Payload throws if no mode is checked. The ??
+                            // fallback covers only a payload that is not a string.
+                            CurrentProject.ScanMode = (Modes.FirstOrDefault(e => e.IsChecked).Payload as string) ?? (string)Modes.First().Payload;
+                            CurrentProject.CloseGaps = SolidChecked;
+                            return CurrentProject;
+                        });
+
+                        var json = JsonConvert.SerializeObject(project);
+
+                        File.WriteAllText(Path.Combine(CurrentProjectFolder, CurrentProjectName + ".bcproj"), json);
+
+                        Logger.Debug(string.Format("Converted to json, saved to file {0}", Path.Combine(CurrentProjectFolder, CurrentProjectName + ".bcproj")));
                     });
-
-                    var json = JsonConvert.SerializeObject(project);
-
-                    File.WriteAllText(Path.Combine(CurrentProjectFolder, CurrentProjectName + ".bcproj"), json);
-
-                    Logger.Debug(string.Format("Converted to json, saved to file {0}", Path.Combine(CurrentProjectFolder, CurrentProjectName + ".bcproj")));
-                });
+                }
+                catch (Exception e)
+                {
+                    // A failed write is reported and the work stays marked as unsaved.
+                    Logger.Error(string.Format("Error while saving project: {0}", e));
+                    DialogService.OpenDialog(new SimpleMessageDialogViewModel($"Error while saving the project.\n{e.Message}", MessageBoxButton.OK, "Save Error"), true);
+                    UnsavedState = true;
+                }
 
                 UIState = UIState.Viewing;
                 ShowStatusProgress(string.Empty);
