@@ -1,16 +1,5 @@
-using System.Diagnostics.CodeAnalysis;
-using System.Windows;
-using System.Windows.Media.Media3D;
-using Creative.MinecraftScan.Commands;
-using Creative.MinecraftScan.Dialog;
-using Creative.MinecraftScan.Model;
-using Creative.MinecraftScan.Utils;
-using Creative.MinecraftScan.VoxelizerWrapper;
 using Intel.RealSense;
 using Intel.RealSense.Scan;
-using CoreMesh = Creative.MinecraftScan.VoxelizerWrapper.CoreMesh;
-using Matrix3D = System.Windows.Media.Media3D.Matrix3D;
-using Model3DGroup = System.Windows.Media.Media3D.Model3DGroup;
 
 namespace Creative.MinecraftScan {
     /// <summary>

@@ -1,11 +1,3 @@
-using System.Drawing.Imaging;
-using System.Windows.Media.Media3D;
-using Creative.MinecraftScan.Model;
-using Creative.MinecraftScan.Utils.States;
-using CoreMesh = Creative.MinecraftScan.VoxelizerWrapper.CoreMesh;
-using Voxel = Creative.MinecraftScan.Model.Voxel;
-using VoxelWrapper = Creative.MinecraftScan.VoxelizerWrapper.Voxelizer;
-
 namespace Creative.MinecraftScan.Utils
 {
   /// <summary>

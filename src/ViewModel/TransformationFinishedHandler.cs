@@ -1,9 +1,4 @@
-using System.Windows;
 using System.Windows.Media.Media3D;
-using Creative.MinecraftScan.Commands;
-using Creative.MinecraftScan.Utils.States;
-using HelixToolkit.Wpf;
-using Point = System.Windows.Point;
 
 namespace Creative.MinecraftScan.ViewModel
 {
