@@ -3,6 +3,7 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Windows;
+using Creative.MinecraftScan.Utils;
 using GalaSoft.MvvmLight.Threading;
 using log4net;
 
@@ -36,7 +37,7 @@ namespace Creative.MinecraftScan
             // Check whether we are in debug mode.
             var args = Environment.GetCommandLineArgs();
             // Matches any argument that ends in "--debug", not only an exact match.
-            if (args.Any(_ => _.EndsWith("--debug")))
+            if (args.Any(_ => _.EndsWith(Constants.DebugCommandParam)))
             {
                 Logger.Info("Select debug mode on startup");
                 debugMode = true;

@@ -169,7 +169,7 @@ namespace Creative.MinecraftScan
                     // A positive zoom delta moves the camera out, so holding left Shift zooms out
                     // and a plain click zooms in. The voxel viewer zooms its own camera; the two-way
                     // Position binding carries the zoom through CameraPosition to view0.
-                    view1.CameraController.Zoom(neg ? 0.1 : -0.1);
+                    view1.CameraController.Zoom(neg ? -Constants.ZoomAmount : Constants.ZoomAmount);
                 }
                 else if (vm.ManipulationState == ManipulationState.Select)
                 {
@@ -413,7 +413,7 @@ namespace Creative.MinecraftScan
                 if (vm.ManipulationState == ManipulationState.Zoom)
                 {
                     var neg = System.Windows.Input.Keyboard.IsKeyDown(System.Windows.Input.Key.LeftShift);
-                    view0.CameraController.Zoom(neg ? 0.1 : -0.1);
+                    view0.CameraController.Zoom(neg ? -Constants.ZoomAmount : Constants.ZoomAmount);
                 }
                 else
                 {

@@ -3,6 +3,7 @@ using System;
 using System.Reflection;
 using System.Windows;
 using Creative.MinecraftScan.Properties;
+using Creative.MinecraftScan.Utils;
 
 namespace Creative.MinecraftScan.Dialog
 {
@@ -15,7 +16,7 @@ namespace Creative.MinecraftScan.Dialog
         public AboutDialogViewModel()
         {
             // The title is set only when the resAppTitle resource exists and is a string.
-            if( Application.Current.TryFindResource( "resAppTitle" ) is string appTitle )
+            if( Application.Current.TryFindResource( ResourceIds.AppTitle ) is string appTitle )
                 this.Title = string.Format(Resources.AboutTitleHeader, appTitle);
 
             // HasTitle controls whether the title bar text is shown.

@@ -31,7 +31,7 @@ namespace Creative.MinecraftScan.Dialog
         {
             LinkedList<string> blockIdList = new LinkedList<string>();
             // Each non-empty line of blocks.txt is one block id.
-            foreach (var blockIdLine in BundledResources.ReadResourceLines("blocks.txt"))
+            foreach (var blockIdLine in BundledResources.ReadResourceLines(Constants.BlocksResourceFilename))
             {
                 if( string.IsNullOrEmpty( blockIdLine ) )
                     continue;

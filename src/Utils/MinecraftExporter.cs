@@ -63,8 +63,8 @@ namespace Creative.MinecraftScan.Utils
 
          uvMapping.u = offset % texturesize;
          uvMapping.v = offset / texturesize;
-         uvMapping.u /= 4096f;
-         uvMapping.v /= 4096f;
+         uvMapping.u /= texturesize;
+         uvMapping.v /= texturesize;
 
          uvMapping.u *= 16;
          uvMapping.v *= 16;
@@ -176,9 +176,9 @@ namespace Creative.MinecraftScan.Utils
                OnExportStatusChanged?.Invoke(true, (double)i / size);
                // X is mirrored and all three axes are shifted by 8 / scale cells to centre the
                // model; view Y and Z swap because the model's up axis is its second coordinate.
-               var x = (-1 * (int)v.Position.X + -8 / scale) * scale + 16 - scale;
-               var y = ((int)v.Position.Z + 8 / scale) * scale;
-               var z = ((int)v.Position.Y + -8 / scale) * scale + 16 - scale;
+               var x = (-1 * (int)v.Position.X + Constants.ViewXOffset / scale) * scale + 16 - scale;
+               var y = ((int)v.Position.Z + Constants.ViewYOffset / scale) * scale;
+               var z = ((int)v.Position.Y + Constants.ViewZOffset / scale) * scale + 16 - scale;
 
                file.Write(" {" +
                       "   \"from\": [");

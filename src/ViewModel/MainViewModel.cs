@@ -511,9 +511,9 @@ namespace Creative.MinecraftScan.ViewModel
             // A .bcproj path on the command line, for example from opening a project file in the
             // shell, is loaded once the scanner has been wired up. Only the first matching
             // argument is used, and nothing happens if the file does not exist.
-            if (args.Any(e => e.EndsWith(".bcproj")))
+            if (args.Any(e => e.EndsWith(Constants.ProjectFileEnding)))
             {
-                var file = args.FirstOrDefault(e => e.EndsWith(".bcproj"));
+                var file = args.FirstOrDefault(e => e.EndsWith(Constants.ProjectFileEnding));
                 Logger.Info(string.Format("Load project file at start up: {0}", file));
                 if (File.Exists(file))
                 {
@@ -767,9 +767,9 @@ namespace Creative.MinecraftScan.ViewModel
 
                         var json = JsonConvert.SerializeObject(project);
 
-                        File.WriteAllText(Path.Combine(CurrentProjectFolder, CurrentProjectName + ".bcproj"), json);
+                        File.WriteAllText(Path.Combine(CurrentProjectFolder, CurrentProjectName + Constants.ProjectFileEnding), json);
 
-                        Logger.Debug(string.Format("Converted to json, saved to file {0}", Path.Combine(CurrentProjectFolder, CurrentProjectName + ".bcproj")));
+                        Logger.Debug(string.Format("Converted to json, saved to file {0}", Path.Combine(CurrentProjectFolder, CurrentProjectName + Constants.ProjectFileEnding)));
                     });
                 }
                 catch (Exception e)
@@ -886,13 +886,13 @@ namespace Creative.MinecraftScan.ViewModel
 
         private void ShowIntelWebsite()
         {
-            Process.Start("https://downloadcenter.intel.com/download/25044/Intel-RealSense-Depth-Camera-Manager");
+            Process.Start(Constants.IntelDepthCameraManagerDownloadSite);
         }
 
 
         private void ShowWindowsUpdate()
         {
-            Process.Start("ms-settings:windowsupdate");
+            Process.Start(Constants.WindowsSettingsPage);
         }
 
         private void ShowHelp()
@@ -1007,7 +1007,7 @@ namespace Creative.MinecraftScan.ViewModel
         {
             var list = new LinkedList<MenuItem> {};
             var dict = new Dictionary<string, MenuItem>() { };
-            foreach (var item in BundledResources.ReadResourceLines("blocks.txt"))
+            foreach (var item in BundledResources.ReadResourceLines(Constants.BlocksResourceFilename))
             {
                 if (string.IsNullOrEmpty(item))
                 {
@@ -1018,7 +1018,7 @@ namespace Creative.MinecraftScan.ViewModel
                 char[] chars = item.ToCharArray();
                 chars[0] = char.ToUpper(chars[0]);
                 string charString = new string(chars);
-                list.AddLast(new MenuItem(charString.Replace('_', ' '), item, SelectBlockTypeCommand) { IsChecked = item.Equals("red_carpet") });
+                list.AddLast(new MenuItem(charString.Replace('_', ' '), item, SelectBlockTypeCommand) { IsChecked = item.Equals(Constants.DefaultOverwriteBlock) });
             }
             BlockIds = list.ToArray();
         }
@@ -1074,7 +1074,7 @@ namespace Creative.MinecraftScan.ViewModel
         private async void ExportModelClicked()
         {
             Logger.Info("Exporting model");
-            string overwriteObject = (string)BlockIds.FirstOrDefault(e => e.IsChecked)?.Payload ?? "red_carpet";
+            string overwriteObject = (string)BlockIds.FirstOrDefault(e => e.IsChecked)?.Payload ?? Constants.DefaultOverwriteBlock;
             DialogResult res;
 
             ExportDialogViewModel vm = new ExportDialogViewModel(overwriteObject);
@@ -1832,7 +1832,7 @@ namespace Creative.MinecraftScan.ViewModel
             Logger.Debug("Call voxelizer");
             Voxelizer.Voxelizer voxelizer = new Voxelizer.Voxelizer();
             // The grid size is 15 for Standard and 30 for Extended.
-            var voxels = voxelizer.Voxelize(filename, TextureChecked, blocksize == VoxelResolution.Standard ? 15 : 30, overwriteObject, tm16);
+            var voxels = voxelizer.Voxelize(filename, TextureChecked, blocksize == VoxelResolution.Standard ? Constants.StandardVoxelCount : Constants.ExtendedVoxelCount, overwriteObject, tm16);
             mainThreadDispatcher.Invoke(() =>
             {
                 if (voxels.Count > 0) VoxelPreviewViewModel.AddVoxels(voxels, blocksize);
