@@ -48,7 +48,7 @@ namespace Creative.MinecraftScan
             {
                 ((log4net.Repository.Hierarchy.Logger)Logger.Logger).Level = log4net.Core.Level.Debug;
                 ((log4net.Repository.Hierarchy.Hierarchy)log4net.LogManager.GetRepository()).Root.Level = log4net.Core.Level.Debug;
-                ((log4net.Repository.LoggerRepositorySkeleton)((log4net.Repository.Hierarchy.Hierarchy)log4net.LogManager.GetRepository())).RaiseConfigurationChanged(EventArgs.Empty);
+                ((log4net.Repository.Hierarchy.Hierarchy)log4net.LogManager.GetRepository()).RaiseConfigurationChanged(EventArgs.Empty);
             }
         }
 

@@ -74,8 +74,7 @@ namespace Creative.MinecraftScan {
                 }
 
                 //Set Device
-                DeviceInfo dinfo = selectedDevice;
-                pp.CaptureManager.FilterByDeviceInfo(dinfo);
+                pp.CaptureManager.FilterByDeviceInfo(selectedDevice);
 
                 //Set Input Config
                 StreamProfileSet profiles = new StreamProfileSet() {

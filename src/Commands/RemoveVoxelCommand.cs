@@ -19,9 +19,7 @@ namespace Creative.MinecraftScan.Commands
       if(!vm.GetModelVoxelMapping().ContainsKey(model))
         throw new InvalidOperationException("The voxel cannot be removed because it does not exist.");
 
-      var remove = vm.GetModelVoxelMapping()[model];
-
-      voxel = remove;
+      voxel = vm.GetModelVoxelMapping()[model];
     }
 
     public void Do()

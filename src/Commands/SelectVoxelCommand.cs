@@ -17,9 +17,7 @@ namespace Creative.MinecraftScan.Commands
       if(!vm.GetModelVoxelMapping().ContainsKey(model))
         throw new InvalidOperationException("The voxel cannot be selected because it does not exist.");
 
-      var select = vm.GetModelVoxelMapping()[model];
-
-      voxel = select;
+      voxel = vm.GetModelVoxelMapping()[model];
     }
 
     public void Do()

@@ -11,17 +11,14 @@ namespace Creative.MinecraftScan.Utils
    /// </summary>
    internal class ConvertBitmap
    {
-      public static System.Windows.Media.Imaging.BitmapSource bitmapSource;
-      public static IntPtr intPointer;
-
       [DllImport("gdi32.dll")]
       public static extern bool DeleteObject(IntPtr handle);
 
       public static BitmapSource BitmapToBitmapSource(System.Drawing.Bitmap bitmap)
       {
-         intPointer = bitmap.GetHbitmap();
+         IntPtr intPointer = bitmap.GetHbitmap();
 
-         bitmapSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(intPointer, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+         BitmapSource bitmapSource = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(intPointer, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
          // GetHbitmap creates a GDI object that the garbage collector does not free, so it is
          // deleted once WPF has copied it.
          DeleteObject(intPointer);

@@ -99,14 +99,13 @@ namespace Creative.MinecraftScan.Utils
          {
             SetupResourcePackFolderStructure(tmpFolderName);
             SetupResourcePackFiles(modelname, tmpFolderName);
-            string modelFilename = Path.Combine(tmpFolderName, modelname + ".json");
             OnExportStatusChanged?.Invoke(true, 0);
             GenerateModelFile(Path.Combine(tmpFolderName, Constants.MCAssetModelsBlockFolder, modelname + ".json"), voxels, voxelResolution);
          }
          catch (Exception exception)
          {
             Logger.Error($"Error when creating pack folder structure file: {exception}");
-            var result = DialogService.OpenDialog(
+            DialogService.OpenDialog(
                 new SimpleMessageDialogViewModel($"Error while exporting. \n{exception.Message}", System.Windows.MessageBoxButton.OK, "Export Error"), true);
             Directory.Delete(tmpFolderName, true);
             return false;

@@ -642,7 +642,7 @@ namespace Creative.MinecraftScan.ViewModel
                 StopScanner();
 
             ProjectDialogViewModel vm = new ProjectDialogViewModel(false);
-            vm.ProjectName = ("New Project");
+            vm.ProjectName = "New Project";
             if (Directory.Exists(Settings.Default.LastProjectLocation))
                 vm.ProjectLocation = Settings.Default.LastProjectLocation;
             else
@@ -864,8 +864,8 @@ namespace Creative.MinecraftScan.ViewModel
                 Logger.Debug(string.Format("Voxels loaded: {0}", project.Voxels.Count));
                 if (project.Voxels.Count > 0)
                 {
-                    // The size stored with the first voxel is applied, and then line 785 overrides
-                    // it with project.VoxelSize.
+                    // The size stored with the first voxel is applied, and then the call below
+                    // overrides it with project.VoxelSize.
                     UpdateVoxelResolution(project.Voxels.First().VoxelSize);
                 }
             }
@@ -903,7 +903,7 @@ namespace Creative.MinecraftScan.ViewModel
         private void ShowAbout()
         {
             AboutDialogViewModel vm = new AboutDialogViewModel();
-            DialogResult result = DialogService.OpenDialog(vm, true);
+            DialogService.OpenDialog(vm, true);
         }
 
         private void UpdateVoxelResolution(object obj)
@@ -1006,7 +1006,6 @@ namespace Creative.MinecraftScan.ViewModel
         private void PopulateBlockIds()
         {
             var list = new LinkedList<MenuItem> {};
-            var dict = new Dictionary<string, MenuItem>() { };
             foreach (var item in BundledResources.ReadResourceLines(Constants.BlocksResourceFilename))
             {
                 if (string.IsNullOrEmpty(item))
@@ -1522,8 +1521,7 @@ namespace Creative.MinecraftScan.ViewModel
             {
                 if (item.IsChecked)
                 {
-                    DeviceInfo dinfo = item.Payload as DeviceInfo;
-                    return dinfo;
+                    return item.Payload as DeviceInfo;
                 }
             }
             // An empty DeviceInfo is returned when no device is checked, so callers never receive
@@ -1784,10 +1782,9 @@ namespace Creative.MinecraftScan.ViewModel
                 byte[] colorPixels = null;
                 if (image.AcquireAccess(ImageAccess.ACCESS_READ, Intel.RealSense.PixelFormat.PIXEL_FORMAT_RGB32, out ImageData imageData) >= Status.STATUS_NO_ERROR)
                 {
-                    // This copy is correct only when the row pitch equals width × 4. The copy at
-                    // line 1641 assumes tightly packed rows, for example 640 × 480 × 4 = 1,228,800
+                    // This copy is correct only when the row pitch equals width × 4. The Marshal.Copy
+                    // below assumes tightly packed rows, for example 640 × 480 × 4 = 1,228,800
                     // bytes.
-                    int cpitch = imageData.pitches[0] / sizeof(Int32);
                     int cheight = image.Info.height;
 
                     colorPixels = imageData.ToByteArray(0, imageData.pitches[0] * cheight);
@@ -1815,13 +1812,7 @@ namespace Creative.MinecraftScan.ViewModel
 
         internal void VoxelizeMesh(string filename, VoxelResolution blocksize, string overwriteObject, Matrix3D transform = default(Matrix3D))
         {
-            var matrix = transform.ToArray();
-            double[] tm16 = new double[matrix.Length];
-            int n = 0;
-            foreach (var d in matrix)
-            {
-                tm16[n++] = d;
-            }
+            double[] tm16 = transform.ToArray();
 
             // The translation part of the row-major matrix (elements 12, 13 and 14) is scaled by
             // the block-size enum value, which puts it in the same units as the voxel grid.

@@ -58,9 +58,6 @@ namespace Creative.MinecraftScan.ViewModel
             {
                 adjusting = value;
                 RaisePropertyChanged(() => Adjusting);
-                // The result is discarded; toggling Adjusting only changes whether
-                // TransformCommand can execute.
-                Matrix3D newTransformMatrix = GetCurrentTransformation();
             }
         }
 
@@ -454,8 +451,6 @@ namespace Creative.MinecraftScan.ViewModel
         {
             foreach (FileInfo file in GetTempFiles())
             {
-                string filepath = file.FullName;
-
                 try
                 {
                     file.CopyTo(Path.Combine(path, file.Name), true);
@@ -471,8 +466,6 @@ namespace Creative.MinecraftScan.ViewModel
         {
             foreach (FileInfo file in GetMeshFilesForName(path))
             {
-                string filepath = file.FullName;
-
                 try
                 {
                     string newfilepath = Path.Combine(Path.GetTempPath(), file.Name);

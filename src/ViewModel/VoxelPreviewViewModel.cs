@@ -198,7 +198,6 @@ namespace Creative.MinecraftScan.ViewModel
                 if (model is GeometryModel3D gVoxel && ModelToVoxel.ContainsKey(gVoxel))
                 {
                     var v = ModelToVoxel[gVoxel];
-                    var material = OriginalMaterial[gVoxel];
                     // The highlight is the voxel's own colour at half alpha; the stored original
                     // material is left untouched so it can be restored.
                     var color = Color.FromArgb(128, v.Colour.R, v.Colour.G, v.Colour.B);
