@@ -281,25 +281,25 @@ namespace Creative.MinecraftScan
                 var gridZ = gridView.Center.Z;
                 // The ray is intersected with a plane half a unit above the grid so the hit lands
                 // at the middle height of a block resting on the grid.
-                var pp = r.PlaneIntersection(new Point3D(0, 0, gridZ + 0.5), new Vector3D(0, 0, 1));
-                if (pp != null)
+                var planeHit = r.PlaneIntersection(new Point3D(0, 0, gridZ + 0.5), new Vector3D(0, 0, 1));
+                if (planeHit != null)
                 {
                     // Extended resolution uses half-unit blocks, so x and y are snapped to steps
                     // of 1/resolution and then multiplied back to grid indices. For example, with
                     // resolution 2 and X = 1.3, floor(2.6) / 2 = 1.0, and 1.0 * 2 gives index 2.
                     int resolution = vm.VoxelPreviewViewModel.IsExtendedResolution() ? 2 : 1;
-                    var x0 = Math.Floor(pp.Value.X * resolution) / resolution;
+                    var x0 = Math.Floor(planeHit.Value.X * resolution) / resolution;
                     // Y rounds up rather than down, so a point at Y = 0.4 maps to cell 1; changing
                     // this to Floor shifts floating placements by one cell on the Y axis.
-                    var y0 = Math.Ceiling(pp.Value.Y * resolution) / resolution;
+                    var y0 = Math.Ceiling(planeHit.Value.Y * resolution) / resolution;
                     var z0 = Math.Truncate(gridZ);
 
                     // The returned point is in grid units, which differ from world units when
                     // resolution is 2, and it is rejected when PositionValidator refuses it, so
                     // callers must handle null.
-                    var ppp = new Point3D(x0 * resolution, y0 * resolution, z0 * resolution);
-                    if (PositionValidator.ValidatePosition(ppp, vm.VoxelPreviewViewModel.IsExtendedResolution()))
-                        return ppp;
+                    var gridPosition = new Point3D(x0 * resolution, y0 * resolution, z0 * resolution);
+                    if (PositionValidator.ValidatePosition(gridPosition, vm.VoxelPreviewViewModel.IsExtendedResolution()))
+                        return gridPosition;
                 }
             }
 
@@ -375,13 +375,13 @@ namespace Creative.MinecraftScan
         /// component equal to plus or minus 1 survives unless another is within 0.001 of it, e.g.
         /// (0.22, -1, 0.11) gives (0, -1, 0), while (1, 0.9995, 0) gives (1, 1, 0).
         /// </summary>
-        private Vector3D DetermineDirection(Vector3D cameraLookAt)
+        private Vector3D DetermineDirection(Vector3D direction)
         {
-            var ll = FakeNormalize(cameraLookAt);
+            var normalized = FakeNormalize(direction);
 
-            return new Vector3D(RoundTowardsZero(ll.X),
-                                RoundTowardsZero(ll.Y),
-                                RoundTowardsZero(ll.Z));
+            return new Vector3D(RoundTowardsZero(normalized.X),
+                                RoundTowardsZero(normalized.Y),
+                                RoundTowardsZero(normalized.Z));
         }
         /// <summary>
         /// Rounds towards zero, meaning that 0.998 will return 0, and 0.9995 will return 1.

@@ -27,7 +27,7 @@ namespace Creative.MinecraftScan {
         static Intel.RealSense.Device device = null;
         public bool IsSavingRequested = false;
         private string MeshFilename;
-        private SenseManager pp;
+        private SenseManager senseManager;
         private int timeouts;
         private bool cancelError;
 
@@ -59,29 +59,29 @@ namespace Creative.MinecraftScan {
                 // blocks have run, so callers must handle it.
                 cancellationToken.ThrowIfCancellationRequested();
                 // Create the SenseManager instance
-                pp = SenseManager.CreateInstance();
-                if (pp == null) {
+                senseManager = SenseManager.CreateInstance();
+                if (senseManager == null) {
                     Logger.Debug("Failed to create SenseManager");
                     OnStatusUpdateHandler?.Invoke("Failed to create sense manager", false);
                     return;
                 }
 
                 //Setup the device - Select Device Info
-                if (pp.CaptureManager == null) {
+                if (senseManager.CaptureManager == null) {
                     Logger.Debug($"Failed to create CaptureManager");
                     OnStatusUpdateHandler?.Invoke("Capture manager does not exist", false);
                     return;
                 }
 
                 //Set Device
-                pp.CaptureManager.FilterByDeviceInfo(selectedDevice);
+                senseManager.CaptureManager.FilterByDeviceInfo(selectedDevice);
 
                 //Set Input Config
                 StreamProfileSet profiles = new StreamProfileSet() {
                     color = selectedColorConfiguration,
                     depth = selectedDepthConfiguration
                 };
-                pp.CaptureManager.FilterByStreamProfiles(profiles);
+                senseManager.CaptureManager.FilterByStreamProfiles(profiles);
 
                 //Create FPS Timer
                 FPSTimer timer = new FPSTimer();
@@ -91,17 +91,17 @@ namespace Creative.MinecraftScan {
                 this.OnStatusUpdateHandler?.Invoke("Initializing...", false);
 
                 //Create Scan3D Module
-                Scan3D scan = Scan3D.Activate(pp);
-                bool change_orientation = false;
-                bool g_autoexp_bkup = true;
-                bool g_autowb_bkup = true;
+                Scan3D scan = Scan3D.Activate(senseManager);
+                bool colorSettingsChanged = false;
+                bool autoExposureBackup = true;
+                bool autoWhiteBalanceBackup = true;
 
                 try {
                     if (scan == null) {
                         Logger.Info("Scan module not created, dispose SenseManager");
-                        pp.Close();
-                        pp.Dispose();
-                        pp = null;
+                        senseManager.Close();
+                        senseManager.Dispose();
+                        senseManager = null;
                         this.OnStatusUpdateHandler?.Invoke("Loading 3D scan module failed.", false);
                         Logger.Error("Loading 3D scan module failed.");
                         return;
@@ -109,11 +109,11 @@ namespace Creative.MinecraftScan {
 
                     //Initialize the capture
                     Logger.Debug("Initialize the camera system");
-                    Intel.RealSense.Status status = pp.Init();
+                    Intel.RealSense.Status status = senseManager.Init();
                     OnStatusUpdateHandler?.Invoke("", false);
 
                     //Get device for querying/setting properties.
-                    device = pp.CaptureManager.Device;
+                    device = senseManager.CaptureManager.Device;
 
                     cancellationToken.ThrowIfCancellationRequested();
                     //Check for Initialize Error
@@ -209,7 +209,7 @@ namespace Creative.MinecraftScan {
                                     // loop at once. Timeouts are counted and never reset after a
                                     // good frame, so the fifth one in a single run ends it, for
                                     // example four early timeouts plus one late one.
-                                    if ((status = pp.AcquireFrame(true, 1000)) < Status.STATUS_NO_ERROR) {
+                                    if ((status = senseManager.AcquireFrame(true, 1000)) < Status.STATUS_NO_ERROR) {
                                         Logger.Error($"Acquire Frame failed, reason: {status}");
                                         if (status == Status.STATUS_EXEC_ABORTED) {
                                             this.cancelError = true;
@@ -230,7 +230,7 @@ namespace Creative.MinecraftScan {
                                             Intel.RealSense.Image previewImage = scan.PreviewImage;
 
                                             //Release the frame
-                                            pp.ReleaseFrame();
+                                            senseManager.ReleaseFrame();
 
                                             //Render the preview image if available
                                             if (previewImage != null) {
@@ -251,12 +251,12 @@ namespace Creative.MinecraftScan {
                                                         // than face, the color auto exposure and auto white
                                                         // balance are saved and then turned off for the rest
                                                         // of the scan. They are restored after the loop only
-                                                        // when change_orientation is set.
+                                                        // when colorSettingsChanged is set.
                                                         if (device.DeviceInfo.orientation == DeviceOrientation.DEVICE_ORIENTATION_REAR_FACING && scanConfig.mode != ScanningMode.FACE) {
-                                                            change_orientation = true;
-                                                            g_autoexp_bkup = device.ColorAutoExposure;
+                                                            colorSettingsChanged = true;
+                                                            autoExposureBackup = device.ColorAutoExposure;
                                                             device.ColorAutoExposure = false;
-                                                            g_autowb_bkup = device.ColorAutoWhiteBalance;
+                                                            autoWhiteBalanceBackup = device.ColorAutoWhiteBalance;
                                                             device.ColorAutoWhiteBalance = false;
                                                         }
                                                     }
@@ -304,9 +304,9 @@ namespace Creative.MinecraftScan {
 
                     // The saved values are restored before the device is disposed, because the
                     // device can't be used after Dispose.
-                    if (change_orientation) {
-                        device.ColorAutoExposure = g_autoexp_bkup;
-                        device.ColorAutoWhiteBalance = g_autowb_bkup;
+                    if (colorSettingsChanged) {
+                        device.ColorAutoExposure = autoExposureBackup;
+                        device.ColorAutoWhiteBalance = autoWhiteBalanceBackup;
                     }
 
                     if (device != null) {
@@ -322,9 +322,9 @@ namespace Creative.MinecraftScan {
                 // null check, so it needs a subscriber on that path.
                 if (this.timeouts < 5 || this.cancelError) {
                     Logger.Debug("Release SenseManager");
-                    pp?.Close();
-                    pp?.Dispose();
-                    pp = null;
+                    senseManager?.Close();
+                    senseManager?.Dispose();
+                    senseManager = null;
                 } else {
                     // in this case it is likely that the Sense Manager crashed and should not be called again
                     Logger.Error("Timeout Error occured while scanning. Cleanup Session and return to main screen");

@@ -198,11 +198,11 @@ namespace Creative.MinecraftScan.ViewModel
             // The token source is only created once streaming has started, so before the first
             // scan this method does nothing. Awaiting the task makes callers such as
             // SaveWhileClosing wait until the streaming loop has returned.
-            if (cancellationToken != null)
+            if (cancellationTokenSource != null)
             {
                 Logger.Info("Terminate Scanner");
-                cancellationToken.Cancel();
-                await task;
+                cancellationTokenSource.Cancel();
+                await renderingTask;
                 Logger.Debug("Scanner task stopped");
             }
         }
@@ -349,7 +349,7 @@ namespace Creative.MinecraftScan.ViewModel
             set { notReadyBits = value; RaisePropertyChanged(() => NotReadyBits); }
         }
 
-        private bool isSave;
+        private bool closeConfirmed;
 
         #endregion Public Properties
 
@@ -557,10 +557,10 @@ namespace Creative.MinecraftScan.ViewModel
 
         private async void OnAppCloseByEvent(CancelEventArgs e)
         {
-            // After DoClose finishes, isSave is true and the window is closed again. This check
-            // lets that second close go through instead of cancelling it and opening the save
+            // After DoClose finishes, closeConfirmed is true and the window is closed again. This
+            // check lets that second close go through instead of cancelling it and opening the save
             // prompt again.
-            if (!isSave)
+            if (!closeConfirmed)
             {
                 e.Cancel = true;
                 // Let the Closing handler return first: WPF refuses a Close while the window is closing.
@@ -605,7 +605,7 @@ namespace Creative.MinecraftScan.ViewModel
                 DialogResult result = DialogService.OpenDialog(new SimpleMessageDialogViewModel("Do you want to save your work?", MessageBoxButton.YesNoCancel, null), true);
                 if (result == DialogResult.Cancel)
                 {
-                    isSave = false;
+                    closeConfirmed = false;
                     return false;
                 }
                 if (result == DialogResult.Yes)
@@ -615,7 +615,7 @@ namespace Creative.MinecraftScan.ViewModel
             }
 
             await TerminateScanner();
-            isSave = true;
+            closeConfirmed = true;
             return true;
         }
 
@@ -1583,8 +1583,8 @@ namespace Creative.MinecraftScan.ViewModel
             HideAllMessages();
         }
 
-        private CancellationTokenSource cancellationToken;
-        private Task task;
+        private CancellationTokenSource cancellationTokenSource;
+        private Task renderingTask;
 
         public async void StartCameraClicked()
         {
@@ -1614,7 +1614,7 @@ namespace Creative.MinecraftScan.ViewModel
 
                 UIState = UIState.Scanning;
                 Scanning = true;
-                cancellationToken = new CancellationTokenSource();
+                cancellationTokenSource = new CancellationTokenSource();
                 startStop = !startStop;
 
                 Logger.Info("Start streaming");
@@ -1622,7 +1622,7 @@ namespace Creative.MinecraftScan.ViewModel
                 // StartNew wraps the async DoRendering method in an outer task. Awaiting that
                 // outer task stores the inner task, which is the one TerminateScanner later
                 // awaits.
-                task = await Task.Factory.StartNew(() => DoRendering(cancellationToken.Token), cancellationToken.Token);
+                renderingTask = await Task.Factory.StartNew(() => DoRendering(cancellationTokenSource.Token), cancellationTokenSource.Token);
             }
             else
             {

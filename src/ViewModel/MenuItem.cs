@@ -30,10 +30,10 @@ namespace Creative.MinecraftScan.ViewModel {
         }
         public object Payload { get; }
 
-        public MenuItem(string item, object payload, RelayCommand<object> command = null)
+        public MenuItem(string text, object payload, RelayCommand<object> command = null)
         {
             Payload = payload;
-            Text = item;
+            Text = text;
             Children = new List<MenuItem>();
             Command = command;
         }

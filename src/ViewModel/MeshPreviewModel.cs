@@ -87,7 +87,7 @@ namespace Creative.MinecraftScan.ViewModel
             // With no filename given the last used or default temp path is loaded again.
             if (meshFileName == null) return;
             Logger.Debug($"View scanned model with filename: {meshFileName}");
-            ModelMesh = LoadAsync(meshFileName);
+            ModelMesh = LoadModel(meshFileName);
             Logger.Debug("Model imported, set transform");
             Rect3D bounds = ModelMesh.Bounds;
 
@@ -396,11 +396,10 @@ namespace Creative.MinecraftScan.ViewModel
             return scaleM * rotM * transM;
         }
 
-        private Model3DGroup LoadAsync(string model3DPath)
+        private Model3DGroup LoadModel(string model3DPath)
         {
             ModelImporter modelImporter = new ModelImporter();
-            // Loads synchronously despite the name; the dispatcher is the one captured when this
-            // model was built.
+            // Loads synchronously; the dispatcher is the one captured when this model was built.
             return modelImporter.Load(model3DPath, mainThreadDispatcher);
         }
 

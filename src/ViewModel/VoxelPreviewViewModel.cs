@@ -153,9 +153,9 @@ namespace Creative.MinecraftScan.ViewModel
         /// Scanner voxels are remapped as (x, -z, y) so the scanner's vertical axis becomes Y, and
         /// every voxel keeps the given resolution.
         /// </summary>
-        public void AddVoxels(List<Voxelizer.Voxel> voxel, VoxelResolution voxelRes)
+        public void AddVoxels(List<Voxelizer.Voxel> voxels, VoxelResolution voxelRes)
         {
-            foreach (var v in voxel)
+            foreach (var v in voxels)
             {
                 var vl = new Voxel(new Point3D(v.x, -v.z, v.y), Color.FromRgb((byte)v.r, (byte)v.g, (byte)v.b), voxelRes);
                 var p = vl.Position;
