@@ -1272,15 +1272,15 @@ namespace Creative.MinecraftScan.ViewModel
             if (sm == null) return;
             Logger.Debug("SenseManager loaded");
 
-            Scan3D etl = Scan3D.Activate(sm);
-            if (etl == null) { sm.Dispose(); return; }
+            Scan3D scan = Scan3D.Activate(sm);
+            if (scan == null) { sm.Dispose(); return; }
             Logger.Debug("Scan3D loaded");
 
-            VideoModule module = etl.QueryInstance<VideoModule>();
+            VideoModule module = scan.QueryInstance<VideoModule>();
             if (module == null) { sm.Dispose(); return; }
             Logger.Debug("VideoModule loaded");
 
-            ImplDesc desc1 = new ImplDesc
+            ImplDesc captureQueryDesc = new ImplDesc
             {
                 group = ImplGroup.IMPL_GROUP_SENSOR,
                 subgroup = ImplSubgroup.IMPL_SUBGROUP_VIDEO_CAPTURE,
@@ -1288,9 +1288,9 @@ namespace Creative.MinecraftScan.ViewModel
                 cuids = { [0] = cuidDSV5Input }
             };
 
-            ImplDesc idesc1 = SessionManager.Instance.Session.QueryImpl(desc1, 0);
+            ImplDesc captureImplDesc = SessionManager.Instance.Session.QueryImpl(captureQueryDesc, 0);
 
-            Status sts = SessionManager.Instance.Session.CreateImpl<Capture>(idesc1, out Capture capture);
+            Status sts = SessionManager.Instance.Session.CreateImpl<Capture>(captureImplDesc, out Capture capture);
             Logger.Debug(string.Format("CreateImpl returned {0}", sts));
             if (sts.IsError()) { module.Dispose(); sm.Dispose(); return; }
             if (capture == null) { module.Dispose(); sm.Dispose(); return; }
@@ -1400,15 +1400,15 @@ namespace Creative.MinecraftScan.ViewModel
             if (sm == null) return;
             Logger.Debug("SenseManager loaded");
 
-            Scan3D etl = Scan3D.Activate(sm);
-            if (etl == null) { sm.Dispose(); return; }
+            Scan3D scan = Scan3D.Activate(sm);
+            if (scan == null) { sm.Dispose(); return; }
             Logger.Debug("Scan3D loaded");
 
-            VideoModule module = etl.QueryInstance<VideoModule>();
+            VideoModule module = scan.QueryInstance<VideoModule>();
             if (module == null) { sm.Dispose(); return; }
             Logger.Debug("VideoModule loaded");
 
-            ImplDesc desc1 = new ImplDesc
+            ImplDesc captureQueryDesc = new ImplDesc
             {
                 group = ImplGroup.IMPL_GROUP_SENSOR,
                 subgroup = ImplSubgroup.IMPL_SUBGROUP_VIDEO_CAPTURE,
@@ -1416,9 +1416,9 @@ namespace Creative.MinecraftScan.ViewModel
                 cuids = { [0] = cuidDSV5Input }
             };
 
-            ImplDesc idesc1 = SessionManager.Instance.Session.QueryImpl(desc1, 0);
+            ImplDesc captureImplDesc = SessionManager.Instance.Session.QueryImpl(captureQueryDesc, 0);
 
-            Status sts = SessionManager.Instance.Session.CreateImpl<Capture>(idesc1, out Capture capture);
+            Status sts = SessionManager.Instance.Session.CreateImpl<Capture>(captureImplDesc, out Capture capture);
             Logger.Debug(string.Format("CreateImpl returned {0}", sts));
             if (sts.IsError()) { module.Dispose(); sm.Dispose(); return; }
             if (capture == null) { module.Dispose(); sm.Dispose(); return; }
