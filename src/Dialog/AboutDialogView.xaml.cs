@@ -3,7 +3,7 @@ using System.Windows.Controls;
 namespace Creative.MinecraftScan.Dialog
 {
     /// <summary>
-    /// Interaction logic for AboutDialog.xaml
+    /// Interaction logic for AboutDialogView.xaml
     /// </summary>
     public partial class AboutDialogView : UserControl
     {
